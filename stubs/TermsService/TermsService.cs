@@ -1,0 +1,112 @@
+// Stands in for the terms web service that the plug-ins call, which can't be had here; it is not
+// that service. It listens on http://127.0.0.1:<port>/ only.
+// Usage: mono TermsService.exe <port> <user name> <password> <documents folder>
+//   GET /policy/<name>     Basic auth; {"PolicyURL": "<prefix>documents/<name>"} when that file is
+//                          in the documents folder, 404 when it isn't, 401 on missing or wrong
+//                          credentials
+//   GET /documents/<name>  that file's bytes
+using Newtonsoft.Json;
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+
+namespace TermsService
+{
+    public sealed class Service : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        readonly string expectedAuthorization;
+        readonly string documents;
+
+        public Service(int port, string userName, string password, string documents)
+        {
+            Prefix = "http://127.0.0.1:" + port + "/";
+            expectedAuthorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(userName + ":" + password));
+            this.documents = documents;
+            listener.Prefixes.Add(Prefix);
+        }
+
+        public string Prefix { get; }
+
+        public void Start()
+        {
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+
+        void Serve()
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
+                {
+                    return;
+                }
+                using (HttpListenerResponse response = context.Response)
+                {
+                    Handle(context.Request, response);
+                }
+            }
+        }
+
+        void Handle(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            string path = request.Url.AbsolutePath;
+            if (request.HttpMethod == "GET" && path.StartsWith("/policy/"))
+            {
+                string name = path.Substring("/policy/".Length);
+                if (request.Headers["Authorization"] != expectedAuthorization)
+                    response.StatusCode = 401;
+                else if (!File.Exists(Path.Combine(documents, name)))
+                    response.StatusCode = 404;
+                else
+                    Write(response, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { PolicyURL = Prefix + "documents/" + name })));
+            }
+            else if (request.HttpMethod == "GET" && path.StartsWith("/documents/") && File.Exists(Path.Combine(documents, path.Substring("/documents/".Length))))
+            {
+                Write(response, File.ReadAllBytes(Path.Combine(documents, path.Substring("/documents/".Length))));
+            }
+            else
+            {
+                response.StatusCode = 404;
+            }
+        }
+
+        static void Write(HttpListenerResponse response, byte[] body)
+        {
+            response.ContentLength64 = body.Length;
+            response.OutputStream.Write(body, 0, body.Length);
+        }
+    }
+
+    static class Program
+    {
+        static int Main(string[] args)
+        {
+            if (args.Length != 4)
+            {
+                Console.Error.WriteLine("Usage: TermsService.exe <port> <user name> <password> <documents folder>");
+                return 2;
+            }
+            using (var service = new Service(int.Parse(args[0]), args[1], args[2], args[3]))
+            {
+                service.Start();
+                Console.WriteLine("Terms service stand-in listening on " + service.Prefix);
+                Thread.Sleep(Timeout.Infinite);
+            }
+            return 0;
+        }
+    }
+}
