@@ -1,11 +1,15 @@
 // Stands in for the terms web service that the plug-ins call, which can't be had here; it is not
 // that service. It listens on http://127.0.0.1:<port>/ only.
-// Usage: mono TermsService.exe <port> <user name> <password> <documents folder>
+// Usage: mono TermsService.exe <port> <user name> <password> <documents folder> <acceptance file>
 //   GET /policy/<name>     Basic auth; {"PolicyURL": "<prefix>documents/<name>"} when that file is
 //                          in the documents folder, 404 when it isn't, 401 on missing or wrong
 //                          credentials
 //   GET /documents/<name>  that file's bytes
+//   POST /acceptance       Basic auth; appends the JSON record as one line to the acceptance file
+//                          and answers "Received Successfully."; 401 on missing or wrong
+//                          credentials, 400 when the body is not JSON
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Net;
@@ -19,12 +23,14 @@ namespace TermsService
         readonly HttpListener listener = new HttpListener();
         readonly string expectedAuthorization;
         readonly string documents;
+        readonly string acceptanceFile;
 
-        public Service(int port, string userName, string password, string documents)
+        public Service(int port, string userName, string password, string documents, string acceptanceFile)
         {
             Prefix = "http://127.0.0.1:" + port + "/";
             expectedAuthorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(userName + ":" + password));
             this.documents = documents;
+            this.acceptanceFile = acceptanceFile;
             listener.Prefixes.Add(Prefix);
         }
 
@@ -78,6 +84,26 @@ namespace TermsService
             {
                 Write(response, File.ReadAllBytes(Path.Combine(documents, path.Substring("/documents/".Length))));
             }
+            else if (request.HttpMethod == "POST" && path == "/acceptance")
+            {
+                if (request.Headers["Authorization"] != expectedAuthorization)
+                {
+                    response.StatusCode = 401;
+                    return;
+                }
+                JObject record;
+                try
+                {
+                    record = JObject.Parse(new StreamReader(request.InputStream, request.ContentEncoding).ReadToEnd());
+                }
+                catch (JsonReaderException)
+                {
+                    response.StatusCode = 400;
+                    return;
+                }
+                File.AppendAllText(acceptanceFile, record.ToString(Formatting.None) + Environment.NewLine);
+                Write(response, Encoding.UTF8.GetBytes("Received Successfully."));
+            }
             else
             {
                 response.StatusCode = 404;
@@ -95,12 +121,12 @@ namespace TermsService
     {
         static int Main(string[] args)
         {
-            if (args.Length != 4)
+            if (args.Length != 5)
             {
-                Console.Error.WriteLine("Usage: TermsService.exe <port> <user name> <password> <documents folder>");
+                Console.Error.WriteLine("Usage: TermsService.exe <port> <user name> <password> <documents folder> <acceptance file>");
                 return 2;
             }
-            using (var service = new Service(int.Parse(args[0]), args[1], args[2], args[3]))
+            using (var service = new Service(int.Parse(args[0]), args[1], args[2], args[3], args[4]))
             {
                 service.Start();
                 Console.WriteLine("Terms service stand-in listening on " + service.Prefix);
