@@ -70,19 +70,19 @@ namespace TermsService
         void Handle(HttpListenerRequest request, HttpListenerResponse response)
         {
             string path = request.Url.AbsolutePath;
+            string document = Path.Combine(documents, path.Substring(path.LastIndexOf('/') + 1));
             if (request.HttpMethod == "GET" && path.StartsWith("/policy/"))
             {
-                string name = path.Substring("/policy/".Length);
                 if (request.Headers["Authorization"] != expectedAuthorization)
                     response.StatusCode = 401;
-                else if (!File.Exists(Path.Combine(documents, name)))
+                else if (!File.Exists(document))
                     response.StatusCode = 404;
                 else
-                    Write(response, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { PolicyURL = Prefix + "documents/" + name })));
+                    Write(response, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { PolicyURL = Prefix + "documents/" + Path.GetFileName(document) })));
             }
-            else if (request.HttpMethod == "GET" && path.StartsWith("/documents/") && File.Exists(Path.Combine(documents, path.Substring("/documents/".Length))))
+            else if (request.HttpMethod == "GET" && path.StartsWith("/documents/") && File.Exists(document))
             {
-                Write(response, File.ReadAllBytes(Path.Combine(documents, path.Substring("/documents/".Length))));
+                Write(response, File.ReadAllBytes(document));
             }
             else if (request.HttpMethod == "POST" && path == "/acceptance")
             {
