@@ -2,6 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
+using Xunit;
+
+// The installer runs one plug-in at a time; the tests do the same, so that no two plug-ins marshal
+// their callbacks or reach the stand-in at once in one Mono process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PluginTests
 {
