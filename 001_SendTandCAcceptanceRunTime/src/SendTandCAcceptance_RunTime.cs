@@ -41,7 +41,6 @@ namespace SendTandCAcceptance_RunTime
     public class pluginclass
     {
         private string _newValue = "";
-        private string oldReturnStatus = "";
 
         private string variablePolicyURL = "";
         private string variableIKN = "";
@@ -71,14 +70,24 @@ namespace SendTandCAcceptance_RunTime
                     // made.
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
-                    // This must run first because it fills variablePolicyURL, variableIKN and
-                    // dtoAWS, which are used below.
-                    HandleInputValues(variables, state);
+                    try
+                    {
+                        // This must run first because it fills variablePolicyURL, variableIKN and
+                        // dtoAWS, which are used below.
+                        HandleInputValues(variables, state);
 
-                    if(Uri.TryCreate(variablePolicyURL, UriKind.Absolute, out uriPolicyURL))
-						variables = SetReturnVariable(SendAcceptanceRecord(uriPolicyURL, variableIKN, dtoAWS, variableAgreementLocation), variables);
-					else
-						variables = SetReturnVariable(ReturnStatus.Error, variables);
+                        if(Uri.TryCreate(variablePolicyURL, UriKind.Absolute, out uriPolicyURL))
+                            variables = SetReturnVariable(SendAcceptanceRecord(uriPolicyURL, variableIKN, dtoAWS, variableAgreementLocation), variables);
+                        else
+                            variables = SetReturnVariable(ReturnStatus.Error, variables);
+                    }
+                    catch (Exception e)
+                    {
+                        // A state that is not Base64 JSON with all three settings ends as ERROR
+                        // instead of escaping to the host.
+                        System.Diagnostics.EventLog.WriteEntry("Zalnevel Installer", $"Error Reading Terms and Conditions Settings {e.Message}\nStackTrace {e.StackTrace}", System.Diagnostics.EventLogEntryType.Error);
+                        variables = SetReturnVariable(ReturnStatus.Error, variables);
+                    }
 
 					del(100, "Done collecting information.");
                 }
@@ -141,7 +150,7 @@ namespace SendTandCAcceptance_RunTime
         private async Task<string> PostStreamAsync(string JSONPost, Uri PostURI, AWSTermsAndConditionsPostURLDTO dtoAWS)
         {
             string PocyEndpointPostResponse = null;
-            HttpClient AWSPostClient = new HttpClient();
+            using (HttpClient AWSPostClient = new HttpClient())
             using (StringContent content = new StringContent(JSONPost, Encoding.UTF8, "application/json"))
             {
                 using (var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, PostURI ))
@@ -172,24 +181,32 @@ namespace SendTandCAcceptance_RunTime
             else
                 returnStatus = "ERROR";
 
-            // oldReturnStatus is the value already in the input, so it is replaced in place. For
-            // example, with "ZALNEVEL_RETURNSTATUS,ERROR" and an old length of 5, "ERROR" is
-            // removed and "CONTINUE" is inserted.
-            return InsertOrUpdateVariable(variables, "ZALNEVEL_RETURNSTATUS", returnStatus, oldReturnStatus.Length);
+            // The value already in the input is replaced in place. For example,
+            // "ZALNEVEL_RETURNSTATUS,ERROR" becomes "ZALNEVEL_RETURNSTATUS,CONTINUE".
+            return InsertOrUpdateVariable(variables, "ZALNEVEL_RETURNSTATUS", returnStatus);
         }
 
         /// <summary>
-        /// Finds the first "NAME," match, ignoring case. If the name is absent, ",NAME,value" is
-        /// appended at the end.
+        /// Finds the first "NAME," match, ignoring case, and replaces its old value as it stands in
+        /// the input, quotes and spaces included, up to the next delimiter outside quotes. If the
+        /// name is absent, ",NAME,value" is appended at the end.
         /// </summary>
-        private string InsertOrUpdateVariable(string variables, string variablename, string variablevalue, int lengthofOldValue)
+        private string InsertOrUpdateVariable(string variables, string variablename, string variablevalue)
         {
             variablename = variablename.ToUpper();
             int intVariableNamePosition = variables.IndexOf(variablename + ",", StringComparison.OrdinalIgnoreCase);
             if (intVariableNamePosition >= 0)
             {
-                variables = variables.Remove(intVariableNamePosition + (variablename + ",").Length, lengthofOldValue);
-                variables = variables.Insert(intVariableNamePosition + (variablename + ",").Length, variablevalue);
+                int valueStart = intVariableNamePosition + (variablename + ",").Length;
+                int valueEnd = valueStart;
+                bool insideQuote = false;
+                for (; valueEnd < variables.Length && (insideQuote || variables[valueEnd] != ','); valueEnd++)
+                {
+                    if (variables[valueEnd] == '"')
+                        insideQuote = !insideQuote;
+                }
+                variables = variables.Remove(valueStart, valueEnd - valueStart);
+                variables = variables.Insert(valueStart, variablevalue);
             }
             else
             {
@@ -229,11 +246,6 @@ namespace SendTandCAcceptance_RunTime
                 dtoAWS.PolicyPostURL = dtoAWS.PolicyPostURL.Replace(variableNamePlussDollarSigns, variableData);
                 dtoAWS.PolicyPassword = dtoAWS.PolicyPassword.Replace(variableNamePlussDollarSigns, variableData);
                 dtoAWS.PolicyUserName = dtoAWS.PolicyUserName.Replace(variableNamePlussDollarSigns, variableData);
-
-                if (variableName.Equals("ZALNEVEL_RETURNSTATUS", StringComparison.OrdinalIgnoreCase))
-                {
-                    oldReturnStatus = variableData;
-                }
 
                 if (variableName.Equals("ZALNEVEL_POLICYURL", StringComparison.OrdinalIgnoreCase))
                 {

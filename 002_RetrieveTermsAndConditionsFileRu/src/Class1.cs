@@ -20,8 +20,6 @@ namespace RetrieveTermsAndConditionsFile_RunTime
     public class pluginclass
     {
         private string _newValue = "";
-        string oldReturnStatus = "";
-        string oldPolicyURL = "";
         string oldIKN = "";
         string foundIKN = "";
         string supportDirectory = "";
@@ -45,8 +43,8 @@ namespace RetrieveTermsAndConditionsFile_RunTime
                     cb(0, "Contacting Zalnevel Terms and Conditions Service...");
                     try
                     {
-                        // Must run first: it fills dtoAWS, the directories and the old value
-                        // lengths used below.
+                        // Must run first: it fills dtoAWS, the directories and the IKN used
+                        // below.
                         HandleInputValues(variables, state);
                         if (supportDirectory != "")
                         {
@@ -143,15 +141,13 @@ namespace RetrieveTermsAndConditionsFile_RunTime
                                     // Reached only on the RTF branch, where both strings are set.
                                     File.WriteAllText(targetPath, newText);
                                     variables = SetReturnVariable(ReturnStatus.Continue, variables);
-                                    // Passing the length of the incoming value lets the old URL be
-                                    // replaced in place.
-                                    variables = InsertOrUpdateVariable(variables, "ZALNEVEL_POLICYURL", uriResult.AbsoluteUri, oldPolicyURL.Length);
+                                    // An old URL in the input is replaced in place.
+                                    variables = InsertOrUpdateVariable(variables, "ZALNEVEL_POLICYURL", uriResult.AbsoluteUri);
                                     // A key found in the config is added only when none was
-                                    // supplied; the length is 0 because there is no old value to
-                                    // remove.
+                                    // supplied.
                                     if (oldIKN.Length <= 0 && foundIKN.Length > 0)
                                     {
-                                        variables = InsertOrUpdateVariable(variables, "IKN", foundIKN, 0);
+                                        variables = InsertOrUpdateVariable(variables, "IKN", foundIKN);
                                     }
                                 }
                                 #endregion
@@ -205,27 +201,34 @@ namespace RetrieveTermsAndConditionsFile_RunTime
                     break;
             }
 
-            // oldReturnStatus holds the value read from the input, so this assumes the string
-            // still carries that value.
-            return InsertOrUpdateVariable(variables, "ZALNEVEL_RETURNSTATUS", stringStatus, oldReturnStatus.Length);
+            // A status already in the input is replaced in place.
+            return InsertOrUpdateVariable(variables, "ZALNEVEL_RETURNSTATUS", stringStatus);
         }
 
         /// <summary>
         /// variables is a flat "NAME,value,NAME,value" list. An existing entry is found as the
-        /// first case-insensitive match of NAME followed by a comma. The lengthofOldValue
-        /// characters after it are replaced with the new value, so that length must equal the
-        /// value's current length. Absent names are appended, e.g. "A,1" becomes
+        /// first case-insensitive match of NAME followed by a comma. Its old value, as it stands in
+        /// the input with any quotes and spaces, runs to the next delimiter outside quotes and is
+        /// replaced with the new value. Absent names are appended, e.g. "A,1" becomes
         /// "A,1,IKN,123-456-7822".
         /// </summary>
-        private string InsertOrUpdateVariable(string variables, string variablename, string variablevalue, Int32 lengthofOldValue)
+        private string InsertOrUpdateVariable(string variables, string variablename, string variablevalue)
         {
             variablename = variablename.ToUpper();
 
             Int32 existingvariableindex = variables.IndexOf(variablename + ",", StringComparison.OrdinalIgnoreCase);
             if (existingvariableindex >= 0)
             {
-                variables = variables.Remove((existingvariableindex + (variablename + ",").Length), lengthofOldValue);
-                variables = variables.Insert((existingvariableindex + (variablename + ",").Length), variablevalue);
+                Int32 valuestart = existingvariableindex + (variablename + ",").Length;
+                Int32 valueend = valuestart;
+                bool insidequote = false;
+                for (; valueend < variables.Length && (insidequote || variables[valueend] != ','); valueend++)
+                {
+                    if (variables[valueend] == '"')
+                        insidequote = !insidequote;
+                }
+                variables = variables.Remove(valuestart, valueend - valuestart);
+                variables = variables.Insert(valuestart, variablevalue);
             }
             else
             {
@@ -263,14 +266,6 @@ namespace RetrieveTermsAndConditionsFile_RunTime
                 dtoAWS.PolicyURL = dtoAWS.PolicyURL.Replace(searchstring, replacementstring);
                 dtoAWS.PolicyUserName = dtoAWS.PolicyUserName.Replace(searchstring, replacementstring);
 
-                if (varname.Equals("ZALNEVEL_RETURNSTATUS", StringComparison.OrdinalIgnoreCase))
-                {
-                    oldReturnStatus = replacementstring;
-                }
-                if (varname.Equals("ZALNEVEL_POLICYURL", StringComparison.OrdinalIgnoreCase))
-                {
-                    oldPolicyURL = replacementstring;
-                }
                 if (varname.Equals("IKN", StringComparison.OrdinalIgnoreCase))
                 {
                     oldIKN = replacementstring;

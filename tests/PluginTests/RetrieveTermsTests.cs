@@ -55,10 +55,10 @@ namespace PluginTests
         public void TheServedDocumentIsWrittenToLicenseRtf()
         {
             string support = service.NewFolder();
-            var result = Retrieve("SUPPORTDIR," + support + ",ZALNEVEL_POLICYURL,http://old/terms.rtf,USER,user", State("terms.rtf"));
+            var result = Retrieve("SUPPORTDIR," + support + ",ZALNEVEL_RETURNSTATUS, \"ERROR\",ZALNEVEL_POLICYURL,\"http://old/terms.rtf\",USER,user", State("terms.rtf"));
 
             Assert.Equal(Terms, File.ReadAllText(Path.Combine(support, "license.rtf")));
-            Assert.Equal("SUPPORTDIR," + support + ",ZALNEVEL_POLICYURL," + service.Service.Prefix + "documents/terms.rtf,USER,user,ZALNEVEL_RETURNSTATUS,CONTINUE", result.Variables);
+            Assert.Equal("SUPPORTDIR," + support + ",ZALNEVEL_RETURNSTATUS,CONTINUE,ZALNEVEL_POLICYURL," + service.Service.Prefix + "documents/terms.rtf,USER,user", result.Variables);
             Assert.Equal(result.Variables.Length, result.Length);
             Assert.Equal(new[] { 0, 50, 100 }, result.Progress);
         }

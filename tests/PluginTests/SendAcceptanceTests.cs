@@ -56,6 +56,19 @@ namespace PluginTests
 
             string unparsablePostUrl = "{\"PolicyPostURL\": \"acceptance\", \"PolicyUserName\": \"u\", \"PolicyPassword\": \"p\"}";
             Assert.EndsWith(",ZALNEVEL_RETURNSTATUS,ERROR", Send("ZALNEVEL_POLICYURL," + PolicyUrl, unparsablePostUrl).Variables);
+
+            // A quoted old status is replaced whole, quotes and spaces included.
+            Assert.Equal("ZALNEVEL_RETURNSTATUS,ERROR,ZALNEVEL_POLICYURL,terms.rtf", Send("ZALNEVEL_RETURNSTATUS, \"CONTINUE\",ZALNEVEL_POLICYURL,terms.rtf", UnusedState).Variables);
+        }
+
+        [Fact]
+        public void AStateWithoutAUserNameGivesError()
+        {
+            string noUserName = "{\"PolicyPostURL\": \"" + service.Service.Prefix + "acceptance\", \"PolicyPassword\": \"secret\"}";
+            var result = Send("ZALNEVEL_RETURNSTATUS,CONTINUE,ZALNEVEL_POLICYURL," + PolicyUrl, noUserName);
+
+            Assert.Equal("ZALNEVEL_RETURNSTATUS,ERROR,ZALNEVEL_POLICYURL," + PolicyUrl, result.Variables);
+            Assert.Equal(new[] { 0, 100 }, result.Progress);
         }
 
         [Fact]
