@@ -52,7 +52,7 @@ namespace RetrieveTermsAndConditionsFile_RunTime
                             // connection made in this process.
                             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                             var handler = new HttpClientHandler();
-                            String rawHTML = "";
+                            String rawJSON = "";
 
                             #region Grab JSON from Policy URL
 
@@ -74,7 +74,7 @@ namespace RetrieveTermsAndConditionsFile_RunTime
                                 // below.
                                 using (StreamReader r = new StreamReader(client.GetAsync(dtoAWS.PolicyURL).Result.Content.ReadAsStreamAsync().Result, Encoding.GetEncoding(characterSet)))
                                 {
-                                    rawHTML = r.ReadToEnd();
+                                    rawJSON = r.ReadToEnd();
                                 }
                             }
 
@@ -84,7 +84,7 @@ namespace RetrieveTermsAndConditionsFile_RunTime
                             cb(50, "Retrieving Terms and Conditions...");
                             // An empty or non-JSON reply throws here or on rootWS, and the catch
                             // reports it as ERROR.
-                            var rootWS = (AWSTermsAndConditionsGetResponseDTO)JsonConvert.DeserializeObject(rawHTML, typeof(AWSTermsAndConditionsGetResponseDTO));
+                            var rootWS = (AWSTermsAndConditionsGetResponseDTO)JsonConvert.DeserializeObject(rawJSON, typeof(AWSTermsAndConditionsGetResponseDTO));
                             Uri uriResult;
                             // Only an absolute URI is fetched; anything else is logged and
                             // reported as ERROR.
@@ -346,14 +346,14 @@ namespace RetrieveTermsAndConditionsFile_RunTime
             {
                 throw new ArgumentNullException("seed");
             }
-            double asdf = 0;
+            double sum = 0;
 
             for (int i = 0; i < seed.Length; i++)
             {
-                asdf += Char.GetNumericValue(value[i]) * Char.GetNumericValue(seed[i]);
+                sum += Char.GetNumericValue(value[i]) * Char.GetNumericValue(seed[i]);
             }
-            string asdfString = asdf.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            return asdfString.Substring(asdfString.Length - 2, 2);
+            string sumString = sum.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            return sumString.Substring(sumString.Length - 2, 2);
         }
 
         /// <summary>

@@ -149,7 +149,7 @@ namespace SendTandCAcceptance_RunTime
         }
         private async Task<string> PostStreamAsync(string JSONPost, Uri PostURI, AWSTermsAndConditionsPostURLDTO dtoAWS)
         {
-            string PocyEndpointPostResponse = null;
+            string PolicyEndpointPostResponse = null;
             using (HttpClient AWSPostClient = new HttpClient())
             using (StringContent content = new StringContent(JSONPost, Encoding.UTF8, "application/json"))
             {
@@ -162,13 +162,13 @@ namespace SendTandCAcceptance_RunTime
 
                     using (HttpResponseMessage response = await AWSPostClient.PostAsync(PostURI, content).ConfigureAwait(false))
                     {
-                        PocyEndpointPostResponse = response.Content.ReadAsStringAsync().Result;
+                        PolicyEndpointPostResponse = response.Content.ReadAsStringAsync().Result;
 
                     }
                 }
 
             }
-            return PocyEndpointPostResponse;
+            return PolicyEndpointPostResponse;
         }
         #region mainProcessing
 
@@ -230,7 +230,7 @@ namespace SendTandCAcceptance_RunTime
 
             //decode state variable and replace all $Variable Names$ with the value
             string variableName = "";
-            string variableNamePlussDollarSigns = "";
+            string variableNamePlusDollarSigns = "";
             string variableData = "";
 
             for (int x = 0; x < rowValues.Length; x += 2)
@@ -240,12 +240,12 @@ namespace SendTandCAcceptance_RunTime
                     variableName = rowValues[x];
                     // The placeholder is upper-cased and Replace is case-sensitive, so
                     // placeholders in state must be written in upper case to match.
-                    variableNamePlussDollarSigns = "$" + variableName.ToUpper() + "$";
+                    variableNamePlusDollarSigns = "$" + variableName.ToUpper() + "$";
                     variableData = rowValues[x + 1];
                 }
-                dtoAWS.PolicyPostURL = dtoAWS.PolicyPostURL.Replace(variableNamePlussDollarSigns, variableData);
-                dtoAWS.PolicyPassword = dtoAWS.PolicyPassword.Replace(variableNamePlussDollarSigns, variableData);
-                dtoAWS.PolicyUserName = dtoAWS.PolicyUserName.Replace(variableNamePlussDollarSigns, variableData);
+                dtoAWS.PolicyPostURL = dtoAWS.PolicyPostURL.Replace(variableNamePlusDollarSigns, variableData);
+                dtoAWS.PolicyPassword = dtoAWS.PolicyPassword.Replace(variableNamePlusDollarSigns, variableData);
+                dtoAWS.PolicyUserName = dtoAWS.PolicyUserName.Replace(variableNamePlusDollarSigns, variableData);
 
                 if (variableName.Equals("ZALNEVEL_POLICYURL", StringComparison.OrdinalIgnoreCase))
                 {
