@@ -59,12 +59,11 @@ namespace RetrieveTermsAndConditionsFile_RunTime
                             // Code page 0 makes Encoding.GetEncoding return the system default
                             // ANSI code page, not UTF-8.
                             Int32 characterSet = 0;
-                            var httpClient = new HttpClient(handler)
+                            using (var client = new HttpClient(handler)
                             {
                                 BaseAddress = new System.Uri(dtoAWS.PolicyURL),
                                 Timeout = new TimeSpan(0, 2, 0)
-                            };
-                            using (var client = httpClient)
+                            })
                             {
                                 client.DefaultRequestHeaders.Add("ContentType", "application/json");
                                 // Basic authentication: base64 of the UTF-8 text "user:password".
@@ -93,13 +92,11 @@ namespace RetrieveTermsAndConditionsFile_RunTime
                             {
                                 var handlerRTF = new HttpClientHandler();
                                 String rawRTF = "";
-                                var httpClientRTF = new HttpClient(handlerRTF)
+                                using (var client = new HttpClient(handlerRTF)
                                 {
                                     BaseAddress = uriResult,
                                     Timeout = new TimeSpan(0, 2, 0)
-                                };
-
-                                using (var client = httpClientRTF)
+                                })
                                 {
                                     client.DefaultRequestHeaders.Add("ContentType", "text/html; charset=UTF-8");
                                     using (StreamReader r = new StreamReader(client.GetAsync(uriResult.AbsoluteUri, HttpCompletionOption.ResponseContentRead).Result.Content.ReadAsStreamAsync().Result, Encoding.GetEncoding(characterSet)))

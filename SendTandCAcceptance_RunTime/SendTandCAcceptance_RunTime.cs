@@ -127,7 +127,7 @@ namespace SendTandCAcceptance_RunTime
                     // Blocking on Result is possible because PostStreamAsync uses
                     // ConfigureAwait(false), so its continuation does not need this thread's
                     // context.
-                    if ((PostStreamAsync(JSONPost, PostURI, dtoAWS)).Result != "Received Successfully.")
+                    if (PostStreamAsync(JSONPost, PostURI, dtoAWS).Result != "Received Successfully.")
                     {
                         retVal = ReturnStatus.Error;
                     }
@@ -153,18 +153,15 @@ namespace SendTandCAcceptance_RunTime
             using (HttpClient AWSPostClient = new HttpClient())
             using (StringContent content = new StringContent(JSONPost, Encoding.UTF8, "application/json"))
             {
-                using (var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, PostURI ))
+                AWSPostClient.DefaultRequestHeaders.Add("ContentType", "application/json");
+                // The credentials are joined as "user:password" and Base64-encoded, so user
+                // "u" and password "p" send "Basic dTpw".
+                AWSPostClient.DefaultRequestHeaders.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(dtoAWS.PolicyUserName + ":" + dtoAWS.PolicyPassword)));
+
+                using (HttpResponseMessage response = await AWSPostClient.PostAsync(PostURI, content).ConfigureAwait(false))
                 {
-                    AWSPostClient.DefaultRequestHeaders.Add("ContentType", "application/json");
-                    // The credentials are joined as "user:password" and Base64-encoded, so user
-                    // "u" and password "p" send "Basic dTpw".
-                    AWSPostClient.DefaultRequestHeaders.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(dtoAWS.PolicyUserName + ":" + dtoAWS.PolicyPassword)));
+                    PolicyEndpointPostResponse = response.Content.ReadAsStringAsync().Result;
 
-                    using (HttpResponseMessage response = await AWSPostClient.PostAsync(PostURI, content).ConfigureAwait(false))
-                    {
-                        PolicyEndpointPostResponse = response.Content.ReadAsStringAsync().Result;
-
-                    }
                 }
 
             }
